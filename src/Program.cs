@@ -131,8 +131,8 @@ namespace Archiver
         /// </summary>
         private static bool IsInsideFolder(string baseFolder, string entryName)
         {
-            string basePath = Path.GetFullPath(baseFolder).TrimEnd('\\') + "\\";
-            string fullPath = Path.GetFullPath(Path.Combine(baseFolder, entryName)).TrimEnd('\\') + "\\";
+            string basePath = Path.GetFullPath(baseFolder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string fullPath = Path.GetFullPath(Path.Combine(baseFolder, entryName)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             return fullPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase);
         }
 
