@@ -50,6 +50,7 @@ namespace Archiver
 
         private int Compress()
         {
+            ZipFile zp = null;
             try {
 
                 // 一次作成
@@ -58,7 +59,7 @@ namespace Archiver
 
                 // 圧縮
                 string filePrj = m_ProjectName + EXTEND;
-                ZipFile zp = new ZipFile(m_tmpFolder + "\\" + filePrj);
+                zp = new ZipFile(m_tmpFolder + "\\" + filePrj);
                 // The archive file is created inside the temporary folder itself, so it is written
                 // there first and copied out by AftCompress; the save path and the added folder
                 // must stay in step.
@@ -71,35 +72,40 @@ namespace Archiver
             }
             catch (Exception ex) {
                 Console.WriteLine("例外発生:" + ex.Message);
+                if (zp != null) zp.Dispose();
                 return -1;
             }
         }
         private int Expand()
         {
+            ZipFile zf = null;
+            string bakFolder = null;
             try {
                 string filePrj = m_ProjectName + EXTEND;
-                ZipFile zf = ZipFile.Read(m_FolderPath + "\\" + filePrj);
+                zf = ZipFile.Read(m_FolderPath + "\\" + filePrj);
 
                 m_csvFilesPrj = new string[m_csvFiles.Length];
                 for (int i = 0; i < m_csvFiles.Length; i++)
                     m_csvFilesPrj[i] = string.Format("{0}_{1}", m_ProjectName, m_csvFiles[i]);
 
-                // Existing project files are deleted before the archive is extracted, so a failure
-                // after this point leaves the folder without them.
+                m_tmpFolder = string.Format("{0}\\{1}", m_FolderPath, Path.GetRandomFileName());
+                Directory.CreateDirectory(m_tmpFolder);
+                bakFolder = string.Format("{0}\\{1}", m_tmpFolder, Path.GetRandomFileName());
+                Directory.CreateDirectory(bakFolder);
+
+                // Existing project files are moved aside before the archive is extracted, and moved
+                // back if a later step fails.
                 string[] csvFiles = Directory.GetFiles(m_FolderPath, "*");
 
                 foreach (var csv in csvFiles) {
                     string target = Path.GetFileName(csv);
                     foreach (string x in m_csvFilesPrj) {
                         if (target.ToLower().Equals(x.ToLower())) {
-                            File.Delete(csv);
+                            File.Move(csv, string.Format("{0}\\{1}", bakFolder, target));
                             break;
                         }
                     }
                 }
-
-                m_tmpFolder = string.Format("{0}\\{1}", m_FolderPath, Path.GetRandomFileName());
-                Directory.CreateDirectory(m_tmpFolder);
 
                 foreach (ZipEntry ze in zf) {
                     if (!IsInsideFolder(m_tmpFolder, ze.FileName))
@@ -113,7 +119,7 @@ namespace Archiver
                     string filename = Path.GetFileName(csv);
                     // Extracted entries are renamed back to "<project>_<name>" in the project
                     // folder; File.Move throws if such a file still exists, which the earlier
-                    // delete pass prevents for the fixed names only.
+                    // move-aside pass prevents for the fixed names only.
                     string newFile = string.Format("{0}\\{1}_{2}", m_FolderPath, m_ProjectName, filename);
                     File.Move(csv, newFile);
                 }
@@ -121,6 +127,15 @@ namespace Archiver
             }
             catch (Exception ex) {
                 Console.WriteLine("例外発生:" + ex.Message);
+                if (zf != null) zf.Dispose();
+                if (bakFolder != null) {
+                    foreach (var bak in Directory.GetFiles(bakFolder, "*")) {
+                        // A file already unpacked under the same name gives way to the original.
+                        string orig = string.Format("{0}\\{1}", m_FolderPath, Path.GetFileName(bak));
+                        File.Delete(orig);
+                        File.Move(bak, orig);
+                    }
+                }
                 return -1;
             }
         }
@@ -176,8 +191,8 @@ namespace Archiver
         }
 
         /// <summary>
-        /// Returns 0 only when the first delete succeeds; the read-only retry path reports -1 even
-        /// if that delete works.
+        /// Returns 0 when the temporary folder is removed, by the first delete or by the retry after
+        /// clearing read-only attributes.
         /// </summary>
         private int Sweeper()
         {
@@ -192,7 +207,7 @@ namespace Archiver
                     var dInfo = new DirectoryInfo(m_tmpFolder);
                     RemoveReadonlyAttribute(dInfo);
                     dInfo.Delete(true);
-                    return -1;
+                    return 0;
                 }
                 catch (Exception ex) {
                     Console.WriteLine("例外発生:" + ex.Message);

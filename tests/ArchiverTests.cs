@@ -42,6 +42,15 @@ namespace Archiver.Tests
             return folder;
         }
 
+        private static void Archive(string path, params (string entry, string text)[] entries)
+        {
+            using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
+            foreach (var (entry, text) in entries) {
+                using var writer = new StreamWriter(zip.CreateEntry(entry).Open());
+                writer.Write(text);
+            }
+        }
+
         private static string[] Listing(string folder) =>
             Directory.GetFileSystemEntries(folder).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal).ToArray()!;
 
@@ -93,18 +102,31 @@ namespace Archiver.Tests
         [Fact]
         public void UnpackRefusesAnEntryOutsideItsTempFolder()
         {
-            string folder = Folder("f");
-            using (var zip = ZipFile.Open(Path.Combine(folder, "E.tcs"), ZipArchiveMode.Create)) {
-                using var writer = new StreamWriter(zip.CreateEntry("../evil.csv").Open());
-                writer.Write("evil");
-            }
+            string folder = Folder("f", ("E_Set.csv", "old"));
+            Archive(Path.Combine(folder, "E.tcs"), ("../evil.csv", "evil"));
 
             var (code, output) = Run("e", folder, "E");
 
             Assert.Equal(255, code);
             Assert.Contains("不正なエントリ名です", output);
             Assert.Empty(Directory.GetFiles(m_root, "evil.csv", SearchOption.AllDirectories));
-            Assert.Equal(new[] { "E.tcs" }, Listing(folder));
+            Assert.Equal(new[] { "E.tcs", "E_Set.csv" }, Listing(folder));
+            Assert.Equal("old", File.ReadAllText(Path.Combine(folder, "E_Set.csv")));
+        }
+
+        [Fact]
+        public void UnpackThatFailsToRenameKeepsTheProjectFiles()
+        {
+            string folder = Folder("f", ("R_Set.csv", "old"), ("R_Memo.txt", "mine"));
+            Archive(Path.Combine(folder, "R.tcs"), ("Set.csv", "new"), ("Memo.txt", "memo"));
+
+            var (code, output) = Run("e", folder, "R");
+
+            Assert.Equal(255, code);
+            Assert.Contains("例外発生:", output);
+            Assert.Equal(new[] { "R.tcs", "R_Memo.txt", "R_Set.csv" }, Listing(folder));
+            Assert.Equal("old", File.ReadAllText(Path.Combine(folder, "R_Set.csv")));
+            Assert.Equal("mine", File.ReadAllText(Path.Combine(folder, "R_Memo.txt")));
         }
 
         [Fact]
