@@ -54,7 +54,7 @@ namespace Archiver
             try {
 
                 // 一次作成
-                int ret = PreCompess();
+                int ret = PreCompress();
                 if (ret != 0) return ret;
 
                 // 圧縮
@@ -151,7 +151,7 @@ namespace Archiver
             return fullPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase);
         }
 
-        private int PreCompess()
+        private int PreCompress()
         {
             m_csvFilesPrj = new string[m_csvFiles.Length];
             for (int i = 0; i < m_csvFiles.Length; i++)
