@@ -21,8 +21,7 @@ namespace Archiver
 
         private int proc(string[] args)
         {
-            int len = args.Length;
-            if (len != 3) {
+            if (args.Length != 3) {
                 Console.WriteLine("引数の指定が間違っています");
                 Console.WriteLine("使い方 : Archiver c/e フォルダパス プロジェクト名");
                 return -1;
