@@ -223,7 +223,7 @@ namespace Archiver
             }
 
             //ディレクトリ内のファイルに付いている読み取り専用属性を削除
-            foreach (System.IO.FileInfo fileInfo in dirInfo.GetFiles()) {
+            foreach (FileInfo fileInfo in dirInfo.GetFiles()) {
                 if ((fileInfo.Attributes & FileAttributes.ReadOnly) == FileAttributes.ReadOnly) {
                     fileInfo.Attributes = FileAttributes.Normal;
                 }
